@@ -30,22 +30,22 @@ namespace LANNOLIX.NetworkSystem
         public WWWForm wwwForm;
 
         /// <summary>
-        /// www exists as soon as CreateWebRequest returns, so headers can be set on it inside the
-        /// constructor.
+        /// With sendingFlat the flat-buffer headers go into headers, from which CreateWebRequest
+        /// builds the first request and every retry.
         /// </summary>
         public RestWorker(string uri, IParamCommand<RestWorkerBase> wwwHandler, byte[] data, bool sendingFlat, WorkerProgress wwwProgress = null)
         {
             this.uri = uri;
             this.data = data;
-            CreateWebRequest();
             SetOnCompleteCommand(wwwHandler);
-            this.wwwProgress = null;
+            this.wwwProgress = wwwProgress;
 
             if (sendingFlat)
             {
-                www.SetRequestHeader("Content-Type", "application/x-fb");
-                www.SetRequestHeader("Accept", "application/x-fb");
+                headers["Content-Type"] = "application/x-fb";
+                headers["Accept"] = "application/x-fb";
             }
+            CreateWebRequest();
         }
         /// <summary>
         /// onMonitorFullCommand receives this worker whenever the request monitor fills up during
@@ -55,16 +55,16 @@ namespace LANNOLIX.NetworkSystem
         {
             this.uri = uri;
             this.data = data;
-            CreateWebRequest();
             SetOnCompleteCommand(wwwHandler);
             this.onMonitorFullCommand = onMonitorFullCommand;
-            this.wwwProgress = null;
+            this.wwwProgress = wwwProgress;
 
             if (sendingFlat)
             {
-                www.SetRequestHeader("Content-Type", "application/x-fb");
-                www.SetRequestHeader("Accept", "application/x-fb");
+                headers["Content-Type"] = "application/x-fb";
+                headers["Accept"] = "application/x-fb";
             }
+            CreateWebRequest();
         }
 
         [Obsolete]
@@ -72,7 +72,6 @@ namespace LANNOLIX.NetworkSystem
         {
             this.uri = uri;
             this.data = data;
-            CreateWebRequest();
             
             if (wwwHandler != null)
             {
@@ -87,9 +86,10 @@ namespace LANNOLIX.NetworkSystem
 
             if (sendingFlat)
             {
-                www.SetRequestHeader("Content-Type", "application/x-fb");
-                www.SetRequestHeader("Accept", "application/x-fb");
+                headers["Content-Type"] = "application/x-fb";
+                headers["Accept"] = "application/x-fb";
             }
+            CreateWebRequest();
         }
 
         [Obsolete]
@@ -97,7 +97,6 @@ namespace LANNOLIX.NetworkSystem
         {
             this.uri = uri;
             this.data = data;
-            CreateWebRequest();
             if (wwwHandler != null)
             {
                 SetOnCompleteCommand(ParamCommand.Obtain<WorkerHandler, RestWorkerBase>(wwwHandler, delegate (WorkerHandler scope, RestWorkerBase self)
@@ -110,9 +109,10 @@ namespace LANNOLIX.NetworkSystem
 
             if (sendingFlat)
             {
-                www.SetRequestHeader("Content-Type", "application/x-fb");
-                www.SetRequestHeader("Accept", "application/x-fb");
+                headers["Content-Type"] = "application/x-fb";
+                headers["Accept"] = "application/x-fb";
             }
+            CreateWebRequest();
         }
 
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();

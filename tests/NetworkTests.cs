@@ -271,6 +271,33 @@ public class NetworkTests
         Assert.Equal("200", requests[1].responseCode);
     }
 
+    [Fact]
+    public void FlatWorker_SendsItsHeadersOnEveryAttempt()
+    {
+        using TestServer server = new TestServer();
+        List<RestWorkerBase> handled = new List<RestWorkerBase>();
+        RestWorker worker = new RestWorker(server.url + "flaky", Completion(handled), null, true);
+
+        Queue(new RestHandler(), worker);
+        RunFramesUntil(() => handled.Count == 1);
+
+        Assert.True(worker.WasSuccessful());
+        Assert.Equal(2, server.requests.Count);
+        Assert.All(server.requests, request => Assert.Equal("application/x-fb", request.Headers["Content-Type"]));
+        Assert.All(server.requests, request => Assert.Equal("application/x-fb", request.Headers["Accept"]));
+    }
+
+    [Fact]
+    public void Progress_RoutineGivenWithACommandRuns()
+    {
+        using TestServer server = new TestServer();
+        List<float> seen = new List<float>();
+        RestWorker worker = new RestWorker(server.url, Completion(new List<RestWorkerBase>()), null, false, ProgressRoutine(seen));
+
+        Queue(new RestHandler(), worker);
+        RunFramesUntil(() => seen.Count > 0 && seen.Last() == 1.0f);
+    }
+
     static void SetSerializedField(NetworkHandler handler, string name, object value)
     {
         typeof(NetworkHandler).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(handler, value);
