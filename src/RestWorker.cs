@@ -49,7 +49,7 @@ namespace LANNOLIX.NetworkSystem
         }
         /// <summary>
         /// onMonitorFullCommand receives this worker whenever the request monitor fills up during
-        /// Send.
+        /// Send, until the first attempt that leaves the monitor not full releases it.
         /// </summary>
         public RestWorker(string uri, IParamCommand<RestWorkerBase> wwwHandler, IParamCommand<RestWorkerBase> onMonitorFullCommand, byte[] data, bool sendingFlat, WorkerProgress wwwProgress = null)
         {

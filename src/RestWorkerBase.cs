@@ -133,7 +133,7 @@ namespace LANNOLIX.NetworkSystem
 
         public virtual long GetDataSize()
         {
-            if (www != null && www.downloadHandler != null)
+            if (www != null && www.downloadHandler != null && www.downloadHandler.data != null)
             {
                 return www.downloadHandler.data.Length;
             }
@@ -153,12 +153,12 @@ namespace LANNOLIX.NetworkSystem
             }
 
             isSending = true;
-            // Up to three attempts. After the first and second failures it waits 0.5 s and then
-            // 1.5 s (1.0 * i + 0.5) and builds a new request, because a UnityWebRequest can only
-            // be sent once.
+            // Up to three attempts, and none after a Cancel. After the first and second failures it
+            // waits 0.5 s and then 1.5 s (1.0 * i + 0.5) and builds a new request with the same
+            // timeout, because a UnityWebRequest can only be sent once.
             const int _simulateCount = 3;
             bool successful = false;
-            for (int i = 0; i < _simulateCount; i++)
+            for (int i = 0; i < _simulateCount && !cancelRest; i++)
             {
                 // Reset so an attempt that gets no response leaves responseCode at 0.
                 responseCode = 0;
@@ -199,7 +199,8 @@ namespace LANNOLIX.NetworkSystem
 
 
                 // When the monitor is full the command gets this worker, and the monitor is
-                // emptied right after, so its entries must be read inside Execute.
+                // emptied right after, so its entries must be read inside Execute. The first
+                // attempt that leaves it not full releases the command for good.
                 if (onMonitorFullCommand != null)
                 {
                     if (RestMonitor.Instance.isFull)
@@ -210,6 +211,7 @@ namespace LANNOLIX.NetworkSystem
                     else
                     {
                         onMonitorFullCommand.Recycle();
+                        onMonitorFullCommand = null;
                     }
                 }
 
@@ -217,14 +219,16 @@ namespace LANNOLIX.NetworkSystem
                 // errors.
                 if (www.isNetworkError || www.isHttpError)
                 {
-                    // After the last attempt www is kept, so its url and error are still available
-                    // for the warning below and for GetError.
-                    if (i < _simulateCount - 1)
+                    // After the last attempt, or one that Cancel aborted, www is kept, so its url and
+                    // error are still available for the warning below and for GetError.
+                    if (i < _simulateCount - 1 && !cancelRest)
                     {
                         yield return new WaitForSeconds(1.0f * i + 0.5f);
+                        int timeout = www.timeout;
                         www.Dispose();
                         www = null;
                         CreateWebRequest();
+                        www.timeout = timeout;
                     }
                 }
                 else
@@ -242,7 +246,8 @@ namespace LANNOLIX.NetworkSystem
             isSending = false;
         }
         /// <summary>
-        /// Aborts only during a send; otherwise the flag makes a later Send fail at once.
+        /// Aborts only during a send, which then makes no further attempt; otherwise the flag makes a
+        /// later Send fail at once.
         /// </summary>
         public virtual void Cancel()
         {

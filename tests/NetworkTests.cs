@@ -203,10 +203,34 @@ public class NetworkTests
         Assert.Same(worker, Assert.Single(full));
         Assert.Equal(0, monitor.count);
         Assert.Equal(0, monitor.byteSize);
+
+        // Released on an attempt that left the monitor not full, the command is not run or
+        // released again when a retry fills it, and the entries stay.
+        monitor.maxCount = 2;
+        RecordingCommand released = new RecordingCommand();
+        Queue(new RestHandler(), new RestWorker(server.url + "flaky", Completion(handled), released, null, false));
+        RunFramesUntil(() => handled.Count == 2);
+        Assert.Equal(new[] { "Recycle" }, released.calls);
+        Assert.Equal(2, monitor.count);
+    }
+
+    sealed class RecordingCommand : IParamCommand<RestWorkerBase>
+    {
+        public readonly List<string> calls = new List<string>();
+
+        public void Execute(RestWorkerBase worker)
+        {
+            calls.Add("Execute");
+        }
+
+        public void Recycle()
+        {
+            calls.Add("Recycle");
+        }
     }
 
     [Fact]
-    public void Cancel_QueuedWorkersFailAtOnce_WithoutSending()
+    public void Cancel_QueuedWorkersFailAtOnce_ActiveOnesStopRetrying()
     {
         using TestServer server = new TestServer();
         RestHandler handler = new RestHandler(0);
@@ -222,6 +246,14 @@ public class NetworkTests
 
         Assert.All(handled, worker => Assert.True(worker.WasCanceled() && !worker.WasSuccessful()));
         Assert.Empty(server.hits);
+
+        EmptyMonitor(true);
+        RestWorker active = new RestWorker(server.url + "slow", Completion(handled), null, null, false);
+        Queue(handler, active);
+        handler.StopAllWorkers();
+        RunFramesUntil(() => handled.Count == 3);
+        Assert.True(active.WasCanceled() && !active.WasSuccessful());
+        Assert.Equal("Request aborted", Assert.Single(Requests()).responseError);
     }
 
     [Fact]
@@ -259,7 +291,8 @@ public class NetworkTests
         using TestServer server = new TestServer();
         EmptyMonitor(true);
         List<RestWorkerBase> handled = new List<RestWorkerBase>();
-        RestWorker worker = new RestWorker(server.url + "slow", Completion(handled), null, null, false);
+        // The retry keeps the timeout.
+        RestWorker worker = new RestWorker(server.url + "slow", Completion(handled, self => Assert.Equal(1, self.Timeout)), null, null, false);
         worker.Timeout = 1;
 
         Queue(new RestHandler(), worker);
