@@ -156,9 +156,9 @@ namespace LANNOLIX.NetworkSystem
             // Up to three attempts, and none after a Cancel. After the first and second failures it
             // waits 0.5 s and then 1.5 s (1.0 * i + 0.5) and builds a new request with the same
             // timeout, because a UnityWebRequest can only be sent once.
-            const int _simulateCount = 3;
+            const int maxAttempts = 3;
             bool successful = false;
-            for (int i = 0; i < _simulateCount && !cancelRest; i++)
+            for (int i = 0; i < maxAttempts && !cancelRest; i++)
             {
                 // Reset so an attempt that gets no response leaves responseCode at 0.
                 responseCode = 0;
@@ -221,7 +221,7 @@ namespace LANNOLIX.NetworkSystem
                 {
                     // After the last attempt, or one that Cancel aborted, www is kept, so its url and
                     // error are still available for the warning below and for GetError.
-                    if (i < _simulateCount - 1 && !cancelRest)
+                    if (i < maxAttempts - 1 && !cancelRest)
                     {
                         yield return new WaitForSeconds(1.0f * i + 0.5f);
                         int timeout = www.timeout;
