@@ -302,49 +302,47 @@ namespace LANNOLIX.NetworkSystem
         /// </summary>
         public string ToStringReadable()
         {
-            UnityWebRequest uwr = www;
-
             StringBuilder stbld = new StringBuilder();
             
             stbld.AppendFormat("[RequestHeader]");
-            if (uwr.GetRequestHeader("Accept") != "")
+            if (www.GetRequestHeader("Accept") != "")
             {
-                stbld.AppendFormat("{0}[Accept] = {1}", System.Environment.NewLine, uwr.GetRequestHeader("Accept"));
+                stbld.AppendFormat("{0}[Accept] = {1}", System.Environment.NewLine, www.GetRequestHeader("Accept"));
             }
-            if (uwr.GetRequestHeader("Content-Type") != "")
+            if (www.GetRequestHeader("Content-Type") != "")
             {
-                stbld.AppendFormat("{0}[Content-Type] = {1}", System.Environment.NewLine, uwr.GetRequestHeader("Content-Type"));
+                stbld.AppendFormat("{0}[Content-Type] = {1}", System.Environment.NewLine, www.GetRequestHeader("Content-Type"));
             }
-            if (uwr.GetRequestHeader("X-FBS-MessageId") != "")
+            if (www.GetRequestHeader("X-FBS-MessageId") != "")
             {
-                stbld.AppendFormat("{0}[X-FBS-MessageId] = {1}", System.Environment.NewLine, uwr.GetRequestHeader("X-FBS-MessageId"));
+                stbld.AppendFormat("{0}[X-FBS-MessageId] = {1}", System.Environment.NewLine, www.GetRequestHeader("X-FBS-MessageId"));
             }
-            if (uwr.GetRequestHeader("Host") != "")
+            if (www.GetRequestHeader("Host") != "")
             {
-                stbld.AppendFormat("{0}[Host] = {1}", System.Environment.NewLine, uwr.GetRequestHeader("Host"));
+                stbld.AppendFormat("{0}[Host] = {1}", System.Environment.NewLine, www.GetRequestHeader("Host"));
             }
-            if (uwr.GetRequestHeader("Content-Length") != "")
+            if (www.GetRequestHeader("Content-Length") != "")
             {
-                stbld.AppendFormat("{0}[Content-Length] = {1}", System.Environment.NewLine, uwr.GetRequestHeader("Content-Length"));
+                stbld.AppendFormat("{0}[Content-Length] = {1}", System.Environment.NewLine, www.GetRequestHeader("Content-Length"));
             }
-            if (uwr.GetRequestHeader("X-Unity-Version") != "")
+            if (www.GetRequestHeader("X-Unity-Version") != "")
             {
-                stbld.AppendFormat("{0}[X-Unity-Version] = {1}", System.Environment.NewLine, uwr.GetRequestHeader("X-Unity-Version"));
+                stbld.AppendFormat("{0}[X-Unity-Version] = {1}", System.Environment.NewLine, www.GetRequestHeader("X-Unity-Version"));
             }
-            if (uwr.GetRequestHeader("Accept-Encoding") != "")
+            if (www.GetRequestHeader("Accept-Encoding") != "")
             {
-                stbld.AppendFormat("{0}[Accept-Encoding] = {1}", System.Environment.NewLine, uwr.GetRequestHeader("Accept-Encoding"));
+                stbld.AppendFormat("{0}[Accept-Encoding] = {1}", System.Environment.NewLine, www.GetRequestHeader("Accept-Encoding"));
             }
-            if (uwr.GetRequestHeader("User-Agent") != "")
+            if (www.GetRequestHeader("User-Agent") != "")
             {
-                stbld.AppendFormat("{0}[User-Agent] = {1}", System.Environment.NewLine, uwr.GetRequestHeader("User-Agent"));
+                stbld.AppendFormat("{0}[User-Agent] = {1}", System.Environment.NewLine, www.GetRequestHeader("User-Agent"));
             }
 
-            stbld.AppendFormat("{0}[URI] = {1}", System.Environment.NewLine, uwr.url);
+            stbld.AppendFormat("{0}[URI] = {1}", System.Environment.NewLine, www.url);
 
-            if (uwr.uploadHandler != null && uwr.uploadHandler.data != null)
+            if (www.uploadHandler != null && www.uploadHandler.data != null)
             {
-                stbld.AppendFormat("{0}[RequestData] = {1}", System.Environment.NewLine, System.Text.Encoding.UTF8.GetString(uwr.uploadHandler.data));
+                stbld.AppendFormat("{0}[RequestData] = {1}", System.Environment.NewLine, System.Text.Encoding.UTF8.GetString(www.uploadHandler.data));
             }
 
             if (www.responseCode == 0)
@@ -354,26 +352,26 @@ namespace LANNOLIX.NetworkSystem
 
 
             stbld.AppendFormat("{0}[ResponseHeader]", System.Environment.NewLine);
-            foreach (string key in uwr.GetResponseHeaders().Keys)
+            foreach (string key in www.GetResponseHeaders().Keys)
             {
-                stbld.AppendFormat("{0}[{1}] = {2}", System.Environment.NewLine, key, uwr.GetResponseHeader(key));
+                stbld.AppendFormat("{0}[{1}] = {2}", System.Environment.NewLine, key, www.GetResponseHeader(key));
             }
 
             stbld.AppendFormat("{0}[ResponseCode] = {1}", System.Environment.NewLine, www.responseCode);
             stbld.AppendFormat("{0}[Status] = {1}", System.Environment.NewLine, hasError ? "Fail" : "Success");
 
-            if (uwr.error != null)
+            if (www.error != null)
             {
-                stbld.AppendFormat("{0}[Error] = {1}", System.Environment.NewLine, uwr.error.ToString());
+                stbld.AppendFormat("{0}[Error] = {1}", System.Environment.NewLine, www.error.ToString());
             }
 
-            if (uwr.downloadHandler != null && uwr.downloadHandler.data != null)
+            if (www.downloadHandler != null && www.downloadHandler.data != null)
             {
-                stbld.AppendFormat("{0}[ResponseData] = {1}", System.Environment.NewLine, System.Text.Encoding.UTF8.GetString(uwr.downloadHandler.data));
+                stbld.AppendFormat("{0}[ResponseData] = {1}", System.Environment.NewLine, System.Text.Encoding.UTF8.GetString(www.downloadHandler.data));
             }
-            if (uwr.downloadHandler != null && uwr.downloadHandler.text != null)
+            if (www.downloadHandler != null && www.downloadHandler.text != null)
             {
-                stbld.AppendFormat("{0}[ResponseText] = {1}", System.Environment.NewLine, uwr.downloadHandler.text);
+                stbld.AppendFormat("{0}[ResponseText] = {1}", System.Environment.NewLine, www.downloadHandler.text);
             }
 
             return stbld.ToString();
